@@ -77,7 +77,7 @@ public sealed class ProductAssetSynchronizerTests : IDisposable
     [Fact]
     public async Task HashMismatchThrowsAndLeavesNoPartial()
     {
-        LaunchAssetsResponse manifest = new("arc", [Asset("Geometry/a.dvgeom", ZeroHash, DownloadPrefix + "a.dvgeom", _geometry.Length)]);
+        LaunchAssetsResponse manifest = new("arc", [new LaunchAssetDto("Geometry/a.dvgeom", _geometry.Length, ZeroHash, DownloadPrefix + "a.dvgeom")]);
 
         await Assert.ThrowsAsync<CryptographicException>(() => SynchronizeAsync(manifest, _ => { }));
 
@@ -96,8 +96,8 @@ public sealed class ProductAssetSynchronizerTests : IDisposable
     {
         LaunchAssetsResponse manifest = new(productId,
         [
-            Asset("Geometry/a.dvgeom", Sha256(_geometry), DownloadPrefix + "a.dvgeom", _geometry.Length),
-            Asset(relativePath, sha256 ?? Sha256(_dynamics), downloadUrl, _dynamics.Length)
+            Manifest().Assets[0],
+            new LaunchAssetDto(relativePath, _dynamics.Length, sha256 ?? Sha256(_dynamics), downloadUrl)
         ]);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => SynchronizeAsync(manifest, _ => { }));
@@ -120,14 +120,9 @@ public sealed class ProductAssetSynchronizerTests : IDisposable
     {
         return new LaunchAssetsResponse("arc",
         [
-            Asset("Geometry/a.dvgeom", Sha256(_geometry), DownloadPrefix + "a.dvgeom", _geometry.Length),
-            Asset("Geometry/b.dvdyn", Sha256(_dynamics), DownloadPrefix + "b.dvdyn", _dynamics.Length)
+            new LaunchAssetDto("Geometry/a.dvgeom", _geometry.Length, Sha256(_geometry), DownloadPrefix + "a.dvgeom"),
+            new LaunchAssetDto("Geometry/b.dvdyn", _dynamics.Length, Sha256(_dynamics), DownloadPrefix + "b.dvdyn")
         ]);
-    }
-
-    private static LaunchAssetDto Asset(string relativePath, string sha256, string downloadUrl, long fileSize)
-    {
-        return new LaunchAssetDto(relativePath, fileSize, sha256, downloadUrl);
     }
 
     private static string Sha256(byte[] data)
