@@ -53,7 +53,7 @@ public partial class MainWindow : Window
                 CancellationToken.None);
             StatusText.Text = "Геометрия ARC установлена.";
         }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException or CryptographicException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidDataException or IOException or CryptographicException)
         {
             StatusText.Text = ex.Message;
         }

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
 using ObroTia.Contracts;
@@ -57,9 +58,13 @@ public partial class PasswordRecoveryWindow : Window
             ErrorText.Foreground = System.Windows.Media.Brushes.LightGray;
             ErrorText.Text = data?.Message ?? "Если данные совпали, код отправлен в Telegram.";
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             ErrorText.Text = "Сервер недоступен.";
+        }
+        catch (JsonException)
+        {
+            ErrorText.Text = "Не удалось запросить код.";
         }
         finally
         {
@@ -98,9 +103,13 @@ public partial class PasswordRecoveryWindow : Window
             // caller.
             DialogResult = true;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             ErrorText.Text = "Сервер недоступен.";
+        }
+        catch (JsonException)
+        {
+            ErrorText.Text = "Не удалось изменить пароль.";
         }
     }
 }
