@@ -335,10 +335,10 @@ internal static class ProductAssetSynchronizer
             }
 
             string json = File.ReadAllText(cachePath);
-            AssetCache? cache = System.Text.Json.JsonSerializer.Deserialize<AssetCache>(json, CacheJsonOptions);
+            AssetCache? cache = JsonSerializer.Deserialize<AssetCache>(json, CacheJsonOptions);
             // A cache with another schema or more entries than the asset limit is ignored. Every
             // file is then rehashed.
-            return cache is { Schema: 1, Files: { Count: <= MaximumAssetCount } files }
+            return cache is { Schema: 1, Files: { Count: <= MaximumAssetCount } }
                 ? cache
                 : new AssetCache();
         }
@@ -365,7 +365,7 @@ internal static class ProductAssetSynchronizer
         {
             await File.WriteAllTextAsync(
                 temporaryPath,
-                System.Text.Json.JsonSerializer.Serialize(cache, CacheJsonOptions),
+                JsonSerializer.Serialize(cache, CacheJsonOptions),
                 cancellationToken);
             File.Move(temporaryPath, cachePath, overwrite: true);
         }
