@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Windows;
 using ObroTia.Contracts;
 
@@ -53,7 +54,7 @@ public partial class MainWindow : Window
                 CancellationToken.None);
             StatusText.Text = "Геометрия ARC установлена.";
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidDataException or IOException or CryptographicException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidDataException or IOException or CryptographicException)
         {
             StatusText.Text = ex.Message;
         }
